@@ -127,11 +127,11 @@ internal sealed class RatforTranslator
                                                 .Distinct(StringComparer.Ordinal)
                                                 .ToArray();
         // The headers come from the prototype text itself. A size_t in any used prototype pulls in
-        // stddef.h, and any 64- or 32-bit fixed type pulls in stdint.h.
+        // stddef.h, and any 64- or 32-bit fixed type pulls in stdint.h ("int64_t" also matches
+        // "uint64_t", and "int32_t" matches "uint32_t").
         bool usesSizeType = usedBuiltins.Any(token => Builtins[token.Text].Prototype.Contains("size_t", StringComparison.Ordinal));
         bool usesFixedWidthInteger = usedBuiltins.Any(token => Builtins[token.Text].Prototype.Contains("int64_t", StringComparison.Ordinal)
-                                                              || Builtins[token.Text].Prototype.Contains("uint64_t", StringComparison.Ordinal)
-                                                              || Builtins[token.Text].Prototype.Contains("uint32_t", StringComparison.Ordinal));
+                                                              || Builtins[token.Text].Prototype.Contains("int32_t", StringComparison.Ordinal));
         if (usesSizeType) prologue.AppendLine("#include <stddef.h>");
         if (usesFixedWidthInteger) prologue.AppendLine("#include <stdint.h>");
         foreach (string function in builtinFunctions)
@@ -143,7 +143,7 @@ internal sealed class RatforTranslator
             prologue.Append(_directives);
             prologue.AppendLine();
         }
-        else if (_usesStdio || builtinFunctions.Length > 0)
+        else if (prologue.Length > 0)
         {
             prologue.AppendLine();
         }
@@ -179,8 +179,8 @@ internal sealed class RatforTranslator
         {
             string keyword = Take().Text;
             // "next" is the loop-continue keyword in the source language. C has no such keyword,
-            // so it becomes "continue".
-            string translatedKeyword = keyword.Equals("next", StringComparison.OrdinalIgnoreCase) ? "continue" : keyword;
+            // so it becomes "continue". Keywords match in any case, and C needs them in lower case.
+            string translatedKeyword = keyword.Equals("next", StringComparison.OrdinalIgnoreCase) ? "continue" : keyword.ToLowerInvariant();
             if (keyword.Equals("return", StringComparison.OrdinalIgnoreCase))
             {
                 List<RatToken> value = [];

@@ -6,6 +6,12 @@ namespace RatforCore.Tests;
 public sealed class RatforTranslatorTests
 {
     [Theory]
+    [InlineData("x = RANDOM_RANGE(1, 6)\n", "#include <stdint.h>\nstatic int32_t rb_random_range(int32_t, int32_t);\n")]
+    [InlineData("while (1) {\n    BREAK\n    Continue\n}\n", "{\n    break;\n    continue;\n}\n")]
+    [InlineData("x = sqrt(2.0)\n", "#include <math.h>\n\nint main(void)\n")]
+    public void EmitsValidC(string source, string expected) => Assert.Contains(expected, new RatforTranslator(source).Translate());
+
+    [Theory]
     [InlineData("x = \"abc\n", 1, 5, "Unterminated string or character literal.")]
     [InlineData("x = 1\n/* open\n\n", 2, 1, "Unterminated block comment.")]
     [InlineData("x = 1\ncase 1:\n", 2, 1, "case/default is only valid inside switch.")]
