@@ -106,6 +106,15 @@ internal sealed class RatforTranslator
             ParseStatement();
         }
 
+        // Headers are chosen by spotting well-known library names among all the tokens, so a name
+        // in a condition, a return value or a define replacement counts too. A name not on these
+        // lists gets no include.
+        _usesStdio |= _tokens.Any(token => token.Text is "printf" or "fprintf" or "puts" or "getchar" or "putchar" or "scanf" or "fopen" or "fclose"
+            or "fwrite" or "fread" or "fgetc" or "fgets" or "fputc" or "fputs" or "perror" or "FILE");
+        _usesStdlib |= _tokens.Any(token => token.Text is "malloc" or "calloc" or "realloc" or "free" or "exit" or "atof" or "atoi" or "strtod" or "strtol");
+        _usesString |= _tokens.Any(token => token.Text is "strcmp" or "strncmp" or "strcpy" or "strncpy" or "strcat" or "strlen" or "memcpy" or "memset");
+        _usesMath |= _tokens.Any(token => token.Text is "sqrt" or "pow" or "sin" or "cos" or "tan" or "fabs" or "floor" or "ceil");
+
         StringBuilder prologue = new();
         if (_usesStdio) prologue.AppendLine("#include <stdio.h>");
         if (_usesStdlib) prologue.AppendLine("#include <stdlib.h>");
@@ -296,6 +305,7 @@ internal sealed class RatforTranslator
                 string label = ReadUntilColon();
                 WriteLine("case " + label + ":");
                 insideCase = true;
+                SkipNewLines();
             }
             else if (IsWord("default"))
             {
@@ -303,6 +313,7 @@ internal sealed class RatforTranslator
                 Expect(":");
                 WriteLine("default:");
                 insideCase = true;
+                SkipNewLines();
             }
             else
             {
@@ -439,14 +450,6 @@ internal sealed class RatforTranslator
         if (tokens.Count == 0) Fail("Expected a statement.", Current);
         if (depth != 0 || index != 0) Fail("Unclosed expression delimiter.", tokens[0]);
 
-        // Headers are chosen by spotting well-known library names among the tokens. A name not on
-        // these lists gets no include.
-        _usesStdio |= tokens.Any(token => token.Text is "printf" or "fprintf" or "puts" or "getchar" or "putchar" or "scanf" or "fopen" or "fclose"
-            or "fwrite" or "fread" or "fgetc" or "fgets" or "fputc" or "fputs" or "perror" or "FILE");
-        _usesStdlib |= tokens.Any(token => token.Text is "malloc" or "calloc" or "realloc" or "free" or "exit" or "atof" or "atoi" or "strtod" or "strtol");
-        _usesString |= tokens.Any(token => token.Text is "strcmp" or "strncmp" or "strcpy" or "strncpy" or "strcat" or "strlen" or "memcpy" or "memset");
-        _usesMath |= tokens.Any(token => token.Text is "sqrt" or "pow" or "sin" or "cos" or "tan" or "fabs" or "floor" or "ceil");
-
         string line = Render(tokens);
         // Lines starting with '#' are dropped by the lexer, so this catches a '#' token that
         // reaches rendering some other way.
@@ -456,7 +459,8 @@ internal sealed class RatforTranslator
 
     /// <summary>
     /// Joins tokens with no spaces, except where two pieces would otherwise fuse. For example, "int
-    /// x" keeps its space, "1 .5" stays apart, and "a + +b" does not become "a ++b".
+    /// x" keeps its space, "1 .5" stays apart, "a + +b" does not become "a ++b", and "a / *p" does
+    /// not open a comment.
     /// </summary>
     private static string Render(IEnumerable<RatToken> tokens)
     {
@@ -475,7 +479,8 @@ internal sealed class RatforTranslator
             bool atomic = previous is not null && ((IsIdentifierEnd(previous[^1]) && IsIdentifierStart(text[0]))
                 || (char.IsDigit(previous[^1]) && (char.IsLetter(text[0]) || text[0] == '.'))
                 || (previous[^1] == '.' && text[0] == '.')
-                || ((previous[^1] is '+' or '-') && text[0] == previous[^1]));
+                || ((previous[^1] is '+' or '-') && text[0] == previous[^1])
+                || (previous[^1] == '/' && text[0] == '*'));
             if (atomic) sb.Append(' ');
             sb.Append(text);
             previous = text;
@@ -581,8 +586,10 @@ internal sealed class RatforTranslator
             {
                 i++; col++;
                 // Letters and dots are taken as part of the number to cover suffixes, hex digits
-                // and decimals, as in "1.5f" or "0x1F".
-                while (i < source.Length && (char.IsLetterOrDigit(source[i]) || source[i] == '.')) { i++; col++; }
+                // and decimals, as in "1.5f" or "0x1F". A dotted operator ends the number, so
+                // "1.or.x" is "1", ".or." and "x".
+                while (i < source.Length && (char.IsLetterOrDigit(source[i]) || source[i] == '.')
+                    && !Operators.Keys.Any(key => source.AsSpan(i).StartsWith(key, StringComparison.OrdinalIgnoreCase))) { i++; col++; }
                 // Takes the sign of an exponent when the previous character is 'e' or 'E'. For
                 // example, "1e-3" stays one token.
                 if (i < source.Length && source[i] is '+' or '-' && i > start && source[i - 1] is 'E' or 'e') { i++; col++; }

@@ -9,6 +9,9 @@ public sealed class RatforTranslatorTests
     [InlineData("x = RANDOM_RANGE(1, 6)\n", "#include <stdint.h>\nstatic int32_t rb_random_range(int32_t, int32_t);\n")]
     [InlineData("while (1) {\n    BREAK\n    Continue\n}\n", "{\n    break;\n    continue;\n}\n")]
     [InlineData("x = sqrt(2.0)\n", "#include <math.h>\n\nint main(void)\n")]
+    [InlineData("while (getchar() .ne. 10) n = n + 1\n", "#include <stdio.h>\n")]
+    [InlineData("switch (x) {\ncase 1:\ncase 2:\n    y = 1\n}\n", "    case 1:\n    case 2:\n    y=1;\n")]
+    [InlineData("x = i.eq.1.or.i.eq.2\n", "x=i==1||i==2;")]
     public void EmitsValidC(string source, string expected) => Assert.Contains(expected, new RatforTranslator(source).Translate());
 
     [Theory]
