@@ -109,11 +109,11 @@ internal sealed class RatforTranslator
         // Headers are chosen by spotting well-known library names among all the tokens, so a name
         // in a condition, a return value or a define replacement counts too. A name not on these
         // lists gets no include.
-        _usesStdio |= _tokens.Any(token => token.Text is "printf" or "fprintf" or "puts" or "getchar" or "putchar" or "scanf" or "fopen" or "fclose"
+        _usesStdio = _tokens.Any(token => token.Text is "printf" or "fprintf" or "puts" or "getchar" or "putchar" or "scanf" or "fopen" or "fclose"
             or "fwrite" or "fread" or "fgetc" or "fgets" or "fputc" or "fputs" or "perror" or "FILE");
-        _usesStdlib |= _tokens.Any(token => token.Text is "malloc" or "calloc" or "realloc" or "free" or "exit" or "atof" or "atoi" or "strtod" or "strtol");
-        _usesString |= _tokens.Any(token => token.Text is "strcmp" or "strncmp" or "strcpy" or "strncpy" or "strcat" or "strlen" or "memcpy" or "memset");
-        _usesMath |= _tokens.Any(token => token.Text is "sqrt" or "pow" or "sin" or "cos" or "tan" or "fabs" or "floor" or "ceil");
+        _usesStdlib = _tokens.Any(token => token.Text is "malloc" or "calloc" or "realloc" or "free" or "exit" or "atof" or "atoi" or "strtod" or "strtol");
+        _usesString = _tokens.Any(token => token.Text is "strcmp" or "strncmp" or "strcpy" or "strncpy" or "strcat" or "strlen" or "memcpy" or "memset");
+        _usesMath = _tokens.Any(token => token.Text is "sqrt" or "pow" or "sin" or "cos" or "tan" or "fabs" or "floor" or "ceil");
 
         StringBuilder prologue = new();
         if (_usesStdio) prologue.AppendLine("#include <stdio.h>");
