@@ -557,12 +557,12 @@ internal sealed class RatforTranslator
                     throw new LanguageSyntaxException(new LanguageDiagnostic("Unterminated block comment.", startLine, startColumn, "Error"));
                 continue;
             }
-            int start = i, l = line, ccol = col;
+            int start = i, tokenLine = line, tokenColumn = col;
             if (char.IsLetter(c) || c == '_')
             {
                 i++; col++;
                 while (i < source.Length && (char.IsLetterOrDigit(source[i]) || source[i] == '_')) { i++; col++; }
-                tokens.Add(new RatToken(source[start..i], RatTokenKind.Identifier, l, ccol));
+                tokens.Add(new RatToken(source[start..i], RatTokenKind.Identifier, tokenLine, tokenColumn));
                 continue;
             }
             // A dot followed by letters and then a dot is a dotted operator such as ".eq.".
@@ -575,11 +575,11 @@ internal sealed class RatforTranslator
                 if (i < source.Length && source[i] == '.')
                 {
                     i++; col++;
-                    tokens.Add(new RatToken(source[start..i], RatTokenKind.Operator, l, ccol));
+                    tokens.Add(new RatToken(source[start..i], RatTokenKind.Operator, tokenLine, tokenColumn));
                     continue;
                 }
                 while (i < source.Length && char.IsDigit(source[i])) { i++; col++; }
-                tokens.Add(new RatToken(source[start..i], RatTokenKind.Number, l, ccol));
+                tokens.Add(new RatToken(source[start..i], RatTokenKind.Number, tokenLine, tokenColumn));
                 continue;
             }
             if (char.IsDigit(c))
@@ -593,7 +593,7 @@ internal sealed class RatforTranslator
                 // Takes the sign of an exponent when the previous character is 'e' or 'E'. For
                 // example, "1e-3" stays one token.
                 if (i < source.Length && source[i] is '+' or '-' && i > start && source[i - 1] is 'E' or 'e') { i++; col++; }
-                tokens.Add(new RatToken(source[start..i], RatTokenKind.Number, l, ccol));
+                tokens.Add(new RatToken(source[start..i], RatTokenKind.Number, tokenLine, tokenColumn));
                 continue;
             }
             if (c is '"' or '\'')
@@ -610,8 +610,8 @@ internal sealed class RatforTranslator
                     if (source[i] == '\n') break;
                     i++; col++;
                 }
-                if (!closed) throw new LanguageSyntaxException(new LanguageDiagnostic("Unterminated string or character literal.", l, ccol, "Error"));
-                tokens.Add(new RatToken(source[start..i], quote == '\'' ? RatTokenKind.Character : RatTokenKind.String, l, ccol));
+                if (!closed) throw new LanguageSyntaxException(new LanguageDiagnostic("Unterminated string or character literal.", tokenLine, tokenColumn, "Error"));
+                tokens.Add(new RatToken(source[start..i], quote == '\'' ? RatTokenKind.Character : RatTokenKind.String, tokenLine, tokenColumn));
                 continue;
             }
             // Two-character operators are tried before single characters, so "<=" stays one token
@@ -619,7 +619,7 @@ internal sealed class RatforTranslator
             string op = i + 1 < source.Length && new[] { "==", "!=", "<=", "<<", ">=", ">>", "&&", "||", "++", "+=", "--", "-=", "*=", "/=" }.Contains(source.Substring(i, 2))
                 ? source.Substring(i, 2) : c.ToString();
             i += op.Length; col += op.Length;
-            tokens.Add(new RatToken(op, RatTokenKind.Operator, l, ccol));
+            tokens.Add(new RatToken(op, RatTokenKind.Operator, tokenLine, tokenColumn));
         }
         // Carries the final line and column, so errors at end of input point just past the last
         // character.
