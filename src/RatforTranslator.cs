@@ -476,12 +476,12 @@ internal sealed class RatforTranslator
                     : token.Text;
             // The check uses the translated text, so ".and." is judged as "&&" rather than by its
             // dots.
-            bool atomic = previous is not null && ((IsIdentifierEnd(previous[^1]) && IsIdentifierStart(text[0]))
+            bool needsSpace = previous is not null && ((IsIdentifierEnd(previous[^1]) && IsIdentifierStart(text[0]))
                 || (char.IsDigit(previous[^1]) && (char.IsLetter(text[0]) || text[0] == '.'))
                 || (previous[^1] == '.' && text[0] == '.')
                 || ((previous[^1] is '+' or '-') && text[0] == previous[^1])
                 || (previous[^1] == '/' && text[0] == '*'));
-            if (atomic) sb.Append(' ');
+            if (needsSpace) sb.Append(' ');
             sb.Append(text);
             previous = text;
         }
