@@ -426,29 +426,29 @@ internal sealed class RatforTranslator
     private void ParseSimpleStatement()
     {
         List<RatToken> tokens = [];
-        int depth = 0, index = 0, braces = 0;
+        int depth = 0, brackets = 0, braces = 0;
         while (Current.Kind != RatTokenKind.End)
         {
             if (Current.Text == "(") depth++;
             if (Current.Text == ")") depth--;
-            if (Current.Text == "[") index++;
-            if (Current.Text == "]") index--;
+            if (Current.Text == "[") brackets++;
+            if (Current.Text == "]") brackets--;
             // A '{' counts only after the first token, as in an initializer like "int a[] = {1,
             // 2}". A leading '{' is a block and is handled elsewhere.
             if (Current.Text == "{" && tokens.Count > 0) braces++;
             // An inner '}' that closes an initializer is consumed here, so it cannot be taken as
             // the end of the enclosing block.
             if (Current.Text == "}" && braces > 0) { braces--; tokens.Add(Take()); continue; }
-            if (Current.Text == ";" && depth == 0 && index == 0 && braces == 0) { Advance(); break; }
-            if (Current.Kind == RatTokenKind.NewLine && depth == 0 && index == 0 && braces == 0) { Advance(); break; }
+            if (Current.Text == ";" && depth == 0 && brackets == 0 && braces == 0) { Advance(); break; }
+            if (Current.Kind == RatTokenKind.NewLine && depth == 0 && brackets == 0 && braces == 0) { Advance(); break; }
             // A '}' at depth zero belongs to the enclosing block. It is left in place, and the
             // statement ends without needing a separator.
-            if (Current.Text == "}" && depth == 0 && index == 0 && braces == 0) break;
-            if (depth < 0 || index < 0) Fail("Unmatched closing delimiter.", Current);
+            if (Current.Text == "}" && depth == 0 && brackets == 0 && braces == 0) break;
+            if (depth < 0 || brackets < 0) Fail("Unmatched closing delimiter.", Current);
             tokens.Add(Take());
         }
         if (tokens.Count == 0) Fail("Expected a statement.", Current);
-        if (depth != 0 || index != 0) Fail("Unclosed expression delimiter.", tokens[0]);
+        if (depth != 0 || brackets != 0) Fail("Unclosed expression delimiter.", tokens[0]);
 
         string line = Render(tokens);
         // Lines starting with '#' are dropped by the lexer, so this catches a '#' token that
